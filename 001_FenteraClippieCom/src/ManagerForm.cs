@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 namespace Fentera.ClippieCom
 {
@@ -409,6 +410,86 @@ namespace Fentera.ClippieCom
             seekLargeSeconds.Minimum = 1;
             seekLargeSeconds.Maximum = 300;
             seekLargeSeconds.Value = Math.Max(1, Math.Min(300, (int)Number(settings, "SEEK_LARGE_SECONDS", 30)));
+        }
+
+        private void SaveManagerSettings()
+        {
+            StringBuilder text = new StringBuilder();
+            text.AppendLine("RUN_AT_STARTUP=" + (runAtStartup.Checked ? "true" : "false"));
+            text.AppendLine("START_IN_TRAY=" + (startInTray.Checked ? "true" : "false"));
+            text.AppendLine("MINIMIZE_TO_TRAY=" + (minimizeToTray.Checked ? "true" : "false"));
+            text.AppendLine("INSTANCE_SELECTION_NOTES=" + (instanceSelectionNotes.Checked ? "true" : "false"));
+            text.AppendLine("HOTKEY_KEY=" + hotkeyKey);
+            text.AppendLine("HOTKEY_MODIFIERS=" + hotkeyModifiers);
+            text.AppendLine("CONTROL_INSTANCE=" + controlSlug);
+            text.AppendLine("SEEK_SMALL_SECONDS=" + seekSmallSeconds.Value);
+            text.AppendLine("SEEK_LARGE_SECONDS=" + seekLargeSeconds.Value);
+            foreach (KeyValuePair<string, Keys> shortcut in actionShortcuts)
+                text.AppendLine("SHORTCUT_" + shortcut.Key.ToUpperInvariant() + "=" + (int)shortcut.Value);
+            Directory.CreateDirectory(Path.GetDirectoryName(ManagerSettingsPath));
+            File.WriteAllText(ManagerSettingsPath, text.ToString(), new UTF8Encoding(false));
+            // The Run value starts the Manager when the user signs in; turning the option off
+            // removes it again.
+            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+            {
+                if (runAtStartup.Checked) run.SetValue("ClippieCom Manager", "\"" + Path.Combine(root, "ClippieCom Manager.exe") + "\"");
+                else run.DeleteValue("ClippieCom Manager", false);
+            }
+        }
+
+        private static Keys ModifiersToKeys(uint modifiers)
+        {
+            Keys keys = Keys.None;
+            if ((modifiers & 1) != 0) keys |= Keys.Alt;
+            if ((modifiers & 2) != 0) keys |= Keys.Control;
+            if ((modifiers & 4) != 0) keys |= Keys.Shift;
+            return keys;
+        }
+
+        private static NumericUpDown PortControl(int value)
+        {
+            return new NumericUpDown { Minimum = 1, Maximum = 65535, Value = value };
+        }
+
+        private static TextBox PasswordControl()
+        {
+            return new TextBox { UseSystemPasswordChar = true };
+        }
+
+        /// <summary>
+        /// The vendor's public key. Its private half is not part of this program, so only the
+        /// vendor can issue a key that verifies here.
+        /// </summary>
+        private const string LicensePublicKey = "<RSAKeyValue><Modulus>xEG1ricQypM2CznJvPYtOptk5bGdeGa5JAO0S4qM2NkeVw/3KWwVEcdoxguzZek/Axiu2Iwwato8/IAt407ArTS/CD9o6eCeI4yx8d/95VplaEWuAzRHaPpXdh9/4xTkQ9fENI1/NGMoVDgRNKSdJPpSTCBzj7vRaYABEpdKkqie94Pl5TjNX0u3TDJWp2Tyl4XJbla3mTmabzRENVEWpEdHL2Z5ov6ji6zQbBpVAYWo+pUMZPCXB+LvWa9H61oO6lJ4JIflBBZh6Q2eV6HowLJSw3NC8HOgJLYgTmHrP+B2zaRuNqxPSG8LKJjXI3dNoh7nqIcf3gIiCM+mK79z6Q==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+
+        private void RefreshLicense()
+        {
+            // The request code identifies this device: the first 20 hex digits of a SHA-256 of
+            // the machine and user names, in groups of four.
+            string digest;
+            using (SHA256 sha = SHA256.Create())
+                digest = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(Environment.MachineName + "|" + Environment.UserName))).Replace("-", "");
+            string code = string.Join("-", Enumerable.Range(0, 5).Select(group => digest.Substring(group * 4, 4)));
+            requestCode.Text = code;
+            string path = Path.Combine(root, "config", "license.key");
+            string key = File.Exists(path) ? File.ReadAllText(path).Trim() : "";
+            licensed = false;
+            if (key.Length > 0)
+            {
+                try
+                {
+                    using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
+                    {
+                        rsa.FromXmlString(LicensePublicKey);
+                        licensed = rsa.VerifyData(Encoding.ASCII.GetBytes(code), "SHA256", Convert.FromBase64String(key));
+                    }
+                }
+                catch (FormatException) { }
+            }
+            licenseStatus.Text = licensed ? "Licensed for this device."
+                : key.Length > 0 ? "The license key is not valid for this device."
+                : "Not licensed yet. Send the request code to get a license key.";
+            licenseStatus.AccessibleName = licenseStatus.Text;
         }
     }
 }
