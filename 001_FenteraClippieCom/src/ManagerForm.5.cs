@@ -98,8 +98,9 @@ namespace Fentera.ClippieCom
             AddRow(setup, "Large seek step in seconds", seekLargeSeconds);
             hotkeyText.ReadOnly = true;
             hotkeyText.KeyDown += CaptureHotkey;
-            AddRow(setup, "Show or hide hotkey, press the new combination", hotkeyText);
-            ListBox shortcuts = new ListBox { Height = 160 };
+            hotkeyText.AccessibleDescription = "Press the new key combination.";
+            AddRow(setup, "Show or hide hotkey", hotkeyText);
+            ListBox shortcuts = new ListBox { Height = 160, AccessibleDescription = "Select an action, then press its new key combination." };
             Action listShortcuts = delegate
             {
                 int selected = shortcuts.SelectedIndex;
@@ -133,7 +134,7 @@ namespace Fentera.ClippieCom
                 listShortcuts();
                 SetStatus(shortcuts.Text + ". Choose Save settings to keep it.");
             };
-            AddRow(setup, "Shortcuts: select an action, then press its new combination", shortcuts);
+            AddRow(setup, "Shortcuts", shortcuts);
             AddButtons(setup, Wire(new Button(), "Save settings", delegate
             {
                 RegisterCurrentHotkey();
@@ -232,6 +233,8 @@ namespace Fentera.ClippieCom
 
             tabs.Dock = DockStyle.Fill;
             tabs.AccessibleName = "Manager pages";
+            // The recordings list is read again whenever its page is shown, so new clips appear.
+            tabs.SelectedIndexChanged += delegate { if (tabs.SelectedTab == libraryPage) RefreshLibrary(); };
             tabs.TabPages.AddRange(new[] { setupPage, serversPage, libraryPage, logsPage });
             status.Dock = DockStyle.Bottom;
             status.Height = 22;

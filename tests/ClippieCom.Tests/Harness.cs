@@ -3,21 +3,23 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Xunit;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ClippieCom.Tests
 {
     /// <summary>
-    /// Answers the modal dialogs of the thread it was made on: each answer is a DialogResult
-    /// name for a message box or the text for a prompt; none cancels. Every dialog is recorded
-    /// as "caption: message".
+    /// Answers the modal dialogs of the thread it was made on. An answer is given for a caption:
+    /// a DialogResult name for a message box, or the text for a prompt; a dialog with no answer
+    /// is cancelled. Every dialog is recorded as "caption: message".
     /// </summary>
     public sealed class DialogAnswerer : MarshalByRefObject
     {
-        public readonly Queue<string> Answers = new Queue<string>();
+        public readonly List<KeyValuePair<string, string>> Answers = new List<KeyValuePair<string, string>>();
         public readonly List<string> Seen = new List<string>();
         private readonly HashSet<Form> answered = new HashSet<Form>();
         private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -29,7 +31,9 @@ namespace ClippieCom.Tests
                 foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
                 {
                     if (!open.Modal || !answered.Add(open)) continue;
-                    string answer = Answers.Count > 0 ? Answers.Dequeue() : null;
+                    int index = Answers.FindIndex(entry => entry.Key == open.Text);
+                    string answer = index < 0 ? null : Answers[index].Value;
+                    if (index >= 0) Answers.RemoveAt(index);
                     FieldInfo message = open.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                     TextBox input = open.Controls.OfType<TextBox>().FirstOrDefault();
                     Seen.Add(open.Text + ": " + (message != null ? message.GetValue(open) : string.Join(" ", open.Controls.OfType<Label>().Select(label => label.Text))));
@@ -39,6 +43,8 @@ namespace ClippieCom.Tests
             };
             timer.Start();
         }
+
+        public void Answer(string caption, string answer) { Answers.Add(new KeyValuePair<string, string>(caption, answer)); }
 
         public void Stop() { timer.Dispose(); }
     }
@@ -50,25 +56,29 @@ namespace ClippieCom.Tests
     internal sealed class Manager : IDisposable
     {
         internal static readonly string Root = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
+        internal static readonly string Stubs = Path.GetFullPath(Path.Combine(Root, "../../../../../stubs"));
         internal static readonly Assembly Program = Assembly.LoadFrom(Path.Combine(Root, "ClippieCom Manager.exe"));
         internal readonly Form Form;
         internal readonly DialogAnswerer Dialogs = new DialogAnswerer();
 
         /// <summary>Runs a test on an STA thread of its own, as the Manager's UI thread.</summary>
-        internal static void Run(Action<Manager> test, bool licensed = false, Action before = null)
+        internal static void Run(Action<Manager> test, bool licensed = false, bool reset = true, Action before = null)
         {
             Exception failure = null;
             Thread thread = new Thread(delegate()
             {
                 try
                 {
-                    Reset();
+                    if (reset) Reset();
                     if (before != null) before();
                     using (Manager manager = new Manager())
                     {
                         if (licensed) manager.Set("licensed", true);
                         manager.Form.Show();
-                        manager.Pump(300);
+                        // The automatic update check ends before the test begins, so its answer
+                        // never lands in the middle of one.
+                        Assert.True(manager.WaitFor(() => manager.Status != "Checking for updates...", 20000));
+                        manager.Dialogs.Seen.Clear();
                         test(manager);
                     }
                 }
@@ -83,10 +93,13 @@ namespace ClippieCom.Tests
         /// <summary>Removes what an earlier test left in the install folder.</summary>
         internal static void Reset()
         {
-            foreach (string folder in new[] { "config", "data", "cloud" })
+            foreach (string folder in new[] { "config", "data", "cloud", "run" })
                 if (Directory.Exists(Path.Combine(Root, folder))) Directory.Delete(Path.Combine(Root, folder), true);
             foreach (string file in Directory.GetFiles(Root, "_* Clippie *.cmd").Concat(Directory.GetFiles(Root, "*.log")))
                 File.Delete(file);
+            // The bot's scripts stand in the installation beside the Manager.
+            foreach (string script in new[] { "Start-Clippie.ps1", "Stop-Clippie.ps1" })
+                File.Copy(Path.Combine(Stubs, script), Path.Combine(Root, script), true);
         }
 
         private Manager()
@@ -118,17 +131,29 @@ namespace ClippieCom.Tests
             return (bool)Call("ProcessCmdKey", new Message(), keys);
         }
 
-        /// <summary>Clicks the button or menu item with this text, wherever it is.</summary>
-        internal void Click(string text)
+        /// <summary>Clicks a menu item by its path from the menu bar, as "Help", "Check for updates".</summary>
+        internal void Menu(params string[] path)
         {
-            ToolStripMenuItem item = Get<MenuStrip>("mainMenu").Items.Cast<ToolStripMenuItem>().SelectMany(All).FirstOrDefault(entry => entry.Text.Replace("&", "") == text);
-            if (item != null) { item.PerformClick(); return; }
-            Controls(Form).OfType<Button>().First(button => button.Text == text).PerformClick();
+            ToolStripItemCollection items = Get<MenuStrip>("mainMenu").Items;
+            ToolStripMenuItem item = null;
+            foreach (string text in path)
+            {
+                if (item != null) item.ShowDropDown();
+                item = items.OfType<ToolStripMenuItem>().First(entry => entry.Text.Replace("&", "") == text);
+                items = item.DropDownItems;
+            }
+            item.PerformClick();
+            Get<MenuStrip>("mainMenu").Items.OfType<ToolStripMenuItem>().ToList().ForEach(entry => entry.HideDropDown());
         }
 
-        private static IEnumerable<ToolStripMenuItem> All(ToolStripMenuItem item)
+        /// <summary>Shows the page that holds the button with this text, then clicks it.</summary>
+        internal void Button(string text)
         {
-            return new[] { item }.Concat(item.DropDownItems.OfType<ToolStripMenuItem>().SelectMany(All));
+            Button button = Controls(Form).OfType<Button>().First(candidate => candidate.Text == text);
+            Control page = button;
+            while (!(page is TabPage)) page = page.Parent;
+            Get<TabControl>("tabs").SelectedTab = (TabPage)page;
+            button.PerformClick();
         }
 
         internal static IEnumerable<Control> Controls(Control parent)
@@ -141,6 +166,58 @@ namespace ClippieCom.Tests
         }
 
         internal string Status { get { return Get<Label>("status").Text; } }
+
+        internal string Announced { get { return Get<Label>("announcementStatus").Text; } }
+
+        internal static string Saved(string slug, string relative = "")
+        {
+            return Path.Combine(Root, "data", slug, "saved", relative);
+        }
+
+        /// <summary>The command that the Manager left for the instance's bot, or null.</summary>
+        internal static string Sent(string slug)
+        {
+            string file = Saved(slug, ".clippie-manager-command");
+            return File.Exists(file) ? File.ReadAllText(file) : null;
+        }
+
+        /// <summary>The mutex a running instance holds, as its bot holds it on Windows.</summary>
+        internal static Mutex Running(string slug)
+        {
+            return new Mutex(false, "Local\\ClippieTeamTalkSdkBot-" + slug);
+        }
+
+        /// <summary>A 16-bit mono PCM WAV of the given length, filled with one byte value.</summary>
+        internal static void Wav(string path, int seconds, byte fill = 0)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            int bytes = 16000 * seconds;
+            using (BinaryWriter writer = new BinaryWriter(File.Create(path)))
+            {
+                writer.Write(Encoding.ASCII.GetBytes("RIFF"));
+                writer.Write(36 + bytes);
+                writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                writer.Write(16);
+                writer.Write((short)1);
+                writer.Write((short)1);
+                writer.Write(8000);
+                writer.Write(16000);
+                writer.Write((short)2);
+                writer.Write((short)16);
+                writer.Write(Encoding.ASCII.GetBytes("data"));
+                writer.Write(bytes);
+                writer.Write(Enumerable.Repeat(fill, bytes).ToArray());
+            }
+        }
+
+        /// <summary>MPEG-1 Layer III frames at 128 kbps and 44.1 kHz: 417 bytes, 1152 samples each.</summary>
+        internal static void Mp3(string path, int frames)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            byte[] frame = new byte[417];
+            frame[0] = 0xFF; frame[1] = 0xFB; frame[2] = 0x90;
+            File.WriteAllBytes(path, Enumerable.Range(0, frames).SelectMany(index => frame).ToArray());
+        }
 
         internal void Pump(int milliseconds)
         {
@@ -167,7 +244,7 @@ namespace ClippieCom.Tests
             Get<TextBox>("instanceName").Text = label;
             Get<TextBox>("host").Text = host;
             Get<TextBox>("username").Text = user;
-            Click("Save server");
+            Button("Save server");
         }
 
         public void Dispose()
