@@ -115,7 +115,8 @@ namespace Fentera.ClippieCom
                 shortcuts.SelectedIndex = selected;
                 shortcuts.EndUpdate();
             };
-            listShortcuts();
+            // The list is filled once the saved shortcuts are loaded, as the window opens.
+            Load += delegate { listShortcuts(); };
             shortcuts.KeyDown += delegate(object sender, KeyEventArgs e)
             {
                 // Arrow keys and letters keep moving through the list. A combination with a
@@ -374,7 +375,7 @@ namespace Fentera.ClippieCom
                     {
                         SetStatus("ClippieCom " + latest + " is available.");
                         if (MessageBox.Show(this, "ClippieCom " + latest + " is available. You have " + CurrentVersion + ". Install it now?", "Update available", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
-                            DownloadAndInstallUpdate(Get(manifest, "URL", ""), Get(manifest, "SHA256", ""), latest.ToString(), string.Join(",", ConfiguredInstances().Where(item => IsInstanceRunning(item.Slug)).Select(item => item.Slug)));
+                            DownloadAndInstallUpdate(Get(manifest, "URL", ""), Get(manifest, "SHA256", ""), Get(manifest, "VERSION", ""), string.Join(",", ConfiguredInstances().Where(item => IsInstanceRunning(item.Slug)).Select(item => item.Slug)));
                         return;
                     }
                     string message = failure == null ? "ClippieCom " + CurrentVersion + " is up to date." : "Could not check for updates: " + failure;

@@ -489,7 +489,6 @@ namespace Fentera.ClippieCom
             licenseStatus.Text = licensed ? "Licensed for this device."
                 : key.Length > 0 ? "The license key is not valid for this device."
                 : "Not licensed yet. Send the request code to get a license key.";
-            licenseStatus.AccessibleName = licenseStatus.Text;
         }
     }
 }

@@ -150,7 +150,6 @@ namespace ClippieCom.Tests
                 ListBox shortcuts = Manager.Controls(manager.Form).OfType<ListBox>().Single(list => list.AccessibleName == "Shortcuts");
                 shortcuts.SelectedIndex = 1;
                 typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(shortcuts, new object[] { new KeyEventArgs(Keys.Control | Keys.K) });
-                Assert.StartsWith("Clip configured buffer: Ctrl+K", shortcuts.Items[1].ToString());
                 manager.Button("Save settings");
                 using (RegistryKey run = Registry.CurrentUser.OpenSubKey(runKey))
                     Assert.Equal("\"" + Path.Combine(Manager.Root, "ClippieCom Manager.exe") + "\"", run.GetValue("ClippieCom Manager"));
@@ -166,6 +165,8 @@ namespace ClippieCom.Tests
                 Dictionary<string, Keys> shortcuts = manager.Get<Dictionary<string, Keys>>("actionShortcuts");
                 Assert.Equal(Keys.Control | Keys.K, shortcuts["Clip"]);
                 Assert.Equal(Keys.Control | Keys.Alt | Keys.H, shortcuts["ManagerToggle"]);
+                ListBox list = Manager.Controls(manager.Form).OfType<ListBox>().Single(candidate => candidate.AccessibleName == "Shortcuts");
+                Assert.Equal("Clip configured buffer: Ctrl+K", list.Items[1]);
                 Assert.True(manager.Key(Keys.Control | Keys.K));
                 Assert.False(manager.Key(Keys.Alt | Keys.C));
                 manager.Get<CheckBox>("runAtStartup").Checked = false;
