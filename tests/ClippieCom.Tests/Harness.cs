@@ -125,6 +125,12 @@ namespace ClippieCom.Tests
             Form.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Form, value);
         }
 
+        /// <summary>Presses a key in one control, as its KeyDown handlers receive it.</summary>
+        internal static void KeyDown(Control control, Keys keys)
+        {
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { new KeyEventArgs(keys) });
+        }
+
         /// <summary>Presses a key combination as the window receives it.</summary>
         internal bool Key(Keys keys)
         {

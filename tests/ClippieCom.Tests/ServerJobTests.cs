@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -30,11 +29,6 @@ namespace ClippieCom.Tests
         {
             manager.Dialogs.Answer("Stop all instances", "Yes");
             manager.Menu("Servers", "Stop all");
-        }
-
-        private static void OnKeyDown(Control control, Keys keys)
-        {
-            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { new KeyEventArgs(keys) });
         }
 
         private static string[] Playlist(string slug)
@@ -223,9 +217,9 @@ namespace ClippieCom.Tests
                     Assert.True(slider.Enabled);
                     slider.Value = 500;
                     Assert.Equal("SEEK\t30|silent", Manager.Sent("alpha"));
-                    OnKeyDown(slider, Keys.End);
+                    Manager.KeyDown(slider, Keys.End);
                     Assert.Equal("SEEK\t90|silent", Manager.Sent("alpha"));
-                    OnKeyDown(slider, Keys.PageUp);
+                    Manager.KeyDown(slider, Keys.PageUp);
                     Assert.Equal("SEEK\t30|silent", Manager.Sent("alpha"));
                     File.WriteAllText(Manager.Saved("alpha", ".clippie-manager-status.json"), "{\"playback_active\": false, \"bookmark_start\": null}");
                     Assert.True(manager.WaitFor(() => playback.Text == "Server playback: stopped" && !slider.Enabled));

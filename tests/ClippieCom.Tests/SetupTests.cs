@@ -149,7 +149,7 @@ namespace ClippieCom.Tests
                 manager.Call("CaptureHotkey", manager.Get<TextBox>("hotkeyText"), new KeyEventArgs(Keys.Control | Keys.Alt | Keys.H));
                 ListBox shortcuts = Manager.Controls(manager.Form).OfType<ListBox>().Single(list => list.AccessibleName == "Shortcuts");
                 shortcuts.SelectedIndex = 1;
-                typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(shortcuts, new object[] { new KeyEventArgs(Keys.Control | Keys.K) });
+                Manager.KeyDown(shortcuts, Keys.Control | Keys.K);
                 manager.Button("Save settings");
                 using (RegistryKey run = Registry.CurrentUser.OpenSubKey(runKey))
                     Assert.Equal("\"" + Path.Combine(Manager.Root, "ClippieCom Manager.exe") + "\"", run.GetValue("ClippieCom Manager"));
