@@ -436,8 +436,9 @@ namespace Fentera.ClippieCom {
 
     private void TransferAllRecordings(bool push) {
         SetStatus(push?"Pushing all recordings...":"Pulling all recordings...");
-        // The transfer runs on a pool thread. AnnounceManager is then called from that thread.
-        ThreadPool.QueueUserWorkItem(delegate {
+        // The transfer runs on a pool thread. Its result, or the failure that ended it, is announced
+        // on the UI thread, because the announcement touches controls.
+        ThreadPool.QueueUserWorkItem(delegate { try {
             int copied=0, already=0, conflicts=0;
             foreach(string file in Directory.GetFiles(instancesDirectory,"*.env")) {
                 string slug=Path.GetFileNameWithoutExtension(file), localSaved=LibraryRoot(slug,false), source=push?localSaved:LibraryRoot(slug,true), destinationRoot=push?LibraryRoot(slug,true):localSaved;
@@ -450,14 +451,14 @@ namespace Fentera.ClippieCom {
                     File.Copy(audio,destination,false); copied++;
                 }
             }
-            AnnounceManager((push?"Push complete: ":"Pull complete: ")+copied+" files copied, "+already+" already present, "+conflicts+" conflicts preserved separately.");
-        });
+            BeginInvoke(new Action(delegate { AnnounceManager((push?"Push complete: ":"Pull complete: ")+copied+" files copied, "+already+" already present, "+conflicts+" conflicts preserved separately."); }));
+        } catch(Exception error) { BeginInvoke(new Action(delegate { AnnounceManager((push?"Push failed: ":"Pull failed: ")+error.Message); })); } });
     }
 
     private void TransferInstanceRecordings(bool push,string slug) {
         if(string.IsNullOrWhiteSpace(slug)) return;
         SetStatus((push?"Pushing ":"Pulling ")+slug+"...");
-        ThreadPool.QueueUserWorkItem(delegate {
+        ThreadPool.QueueUserWorkItem(delegate { try {
             string source=push?LibraryRoot(slug,false):LibraryRoot(slug,true), destinationRoot=push?LibraryRoot(slug,true):LibraryRoot(slug,false);
             int copied=0, already=0, conflicts=0;
             foreach(string audio in AudioFiles(source)) {
@@ -470,8 +471,8 @@ namespace Fentera.ClippieCom {
                 string destination=UniqueDestination(directory,Path.GetFileName(audio)); if(!string.Equals(destination,Path.Combine(directory,Path.GetFileName(audio)),StringComparison.OrdinalIgnoreCase)) conflicts++; else copied++;
                 File.Copy(audio,destination,false);
             }
-            AnnounceManager((push?"Push complete: ":"Pull complete: ")+copied+" files copied, "+already+" already present, "+conflicts+" conflicts preserved separately.");
-        });
+            BeginInvoke(new Action(delegate { AnnounceManager((push?"Push complete: ":"Pull complete: ")+copied+" files copied, "+already+" already present, "+conflicts+" conflicts preserved separately."); }));
+        } catch(Exception error) { BeginInvoke(new Action(delegate { AnnounceManager((push?"Push failed: ":"Pull failed: ")+error.Message); })); } });
     }
 
     private void OpenLibraryFolder() { string slug=SelectedLibrarySlug(); if(slug==null) return; string directory=LibraryRoot(slug,libraryLocation.SelectedIndex==1); Directory.CreateDirectory(directory); Process.Start(new ProcessStartInfo("explorer.exe","\""+directory+"\"") { UseShellExecute=true }); }

@@ -586,10 +586,11 @@ namespace Fentera.ClippieCom
             var info = PowerShell("Stop-Clippie.ps1", "-InstanceName \"all\"", true);
             using (var process = Process.Start(info))
             {
-                // Standard output is read to the end before standard error; a script that fills
-                // the error pipe first could hold up this read.
+                // Standard error is read in the background while standard output is read to the
+                // end, so a script that fills the error pipe first cannot hold up this read.
+                var stderrRead = process.StandardError.ReadToEndAsync();
                 string stdout = process.StandardOutput.ReadToEnd();
-                string stderr = process.StandardError.ReadToEnd();
+                string stderr = stderrRead.Result;
                 // Waits no more than 30 seconds after the streams close, then carries on even if
                 // the script is still running.
                 process.WaitForExit(30000);

@@ -213,10 +213,12 @@ namespace Fentera.ClippieCom
             ProcessStartInfo startInfo = PowerShell("Stop-Clippie.ps1", "-InstanceName " + QuoteArgument(slug), true);
             using (Process stopProcess = Process.Start(startInfo))
             {
-                // Both streams are read to the end before waiting, so a full output pipe cannot
-                // stall the script. The 30-second wait only applies after the streams close.
+                // Both streams are read to the end before waiting, standard error in the background
+                // while standard output is read, so neither full pipe can stall the script. The
+                // 30-second wait only applies after the streams close.
+                var errorRead = stopProcess.StandardError.ReadToEndAsync();
                 string output = stopProcess.StandardOutput.ReadToEnd();
-                string error = stopProcess.StandardError.ReadToEnd();
+                string error = errorRead.Result;
                 stopProcess.WaitForExit(30000);
                 string message = (output + Environment.NewLine + error).Trim();
                 SetStatus(message.Length == 0 ? "Stop request completed." : message);
@@ -250,10 +252,11 @@ namespace Fentera.ClippieCom
             string envPath = Path.Combine(instancesDirectory, selected.Slug + ".env");
             if (File.Exists(envPath))
                 File.Delete(envPath);
-            // Launchers are matched by the display text appearing in their file name, with case
-            // ignored.
+            // Launchers are matched by their whole file name, "_Start Clippie " or "_Stop Clippie "
+            // and the display text, with case ignored, so a server whose name holds this one keeps
+            // its launchers.
             foreach (string file in Directory.GetFiles(root, "_* Clippie *.cmd"))
-                if (Path.GetFileName(file).IndexOf(selected.Text, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (new[] { "_Start Clippie ", "_Stop Clippie " }.Any(prefix => string.Equals(Path.GetFileName(file), prefix + selected.Text + ".cmd", StringComparison.OrdinalIgnoreCase)))
                     File.Delete(file);
             UpdateLibraries();
             LoadInstances(null);

@@ -27,6 +27,7 @@ namespace Fentera.ClippieComUpdater {
         // A ManagerProcessId that isn't a number throws here, which leads to exit code 1.
         Install(options.ContainsKey("ManagerProcessId") ? int.Parse(options["ManagerProcessId"]) : 0); return 0;
       } catch(Exception e){ try{ if(!string.IsNullOrEmpty(error)) File.WriteAllText(error,DateTime.Now.ToString("o")+" Native update failed: "+e); }catch{}
+        try{RestoreApplication();}catch{}
         try{RestoreProtected();}catch{}
         try{StartInstances();}catch{}
         // In test mode the form closes without a blocking message box.
@@ -68,10 +69,17 @@ namespace Fentera.ClippieComUpdater {
       foreach(string required in new[]{"ClippieCom Manager.exe","COMMERCIAL_VERSION.txt"}) if(!File.Exists(Path.Combine(target,required))) throw new InvalidDataException("The selected folder is not a ClippieCom installation (missing "+required+").");
     }
     /// <summary>
-    /// Returns quietly when no backup folder exists yet, so a failure before the backup step
-    /// restores nothing. Otherwise backed-up config and data are copied back over the live folders.
+    /// Returns quietly until the application files start being replaced, so a failure before that
+    /// (such as a verification that finds protected files changed since the backup) restores
+    /// nothing and keeps the newer live files. Otherwise backed-up config and data are copied back
+    /// over the live folders.
     /// </summary>
-    static void RestoreProtected(){ if(string.IsNullOrEmpty(backup) || !Directory.Exists(backup)) return; foreach(string d in new[]{"config","data"}){ string bp=Path.Combine(backup,d), target=Path.Combine(root,d); if(Directory.Exists(bp)) CopyDirectory(bp,target,true); } }
+    static void RestoreProtected(){ if(string.IsNullOrEmpty(backup) || !Directory.Exists(Path.Combine(backup,"replaced-application"))) return; foreach(string d in new[]{"config","data"}){ string bp=Path.Combine(backup,d), target=Path.Combine(root,d); if(Directory.Exists(bp)) CopyDirectory(bp,target,true); } }
+    /// <summary>
+    /// After a failure partway through replacing the application files, puts every entry that was
+    /// moved aside back in place of what the package copied under its name.
+    /// </summary>
+    static void RestoreApplication(){ if(string.IsNullOrEmpty(backup)) return; string old=Path.Combine(backup,"replaced-application"); if(!Directory.Exists(old)) return; foreach(string e in Directory.GetFileSystemEntries(old)){ string target=Path.Combine(root,Path.GetFileName(e)); if(Directory.Exists(target)) Directory.Delete(target,true); else if(File.Exists(target)) File.Delete(target); if(Directory.Exists(e)) Directory.Move(e,target); else File.Move(e,target); } }
     static void VerifyProtected(){
       // Every backed-up file except volatile ones must exist under root with the same SHA-256, or
       // an IOException stops the update. Backup folders that were never created are skipped.

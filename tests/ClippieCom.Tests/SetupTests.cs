@@ -60,16 +60,19 @@ namespace ClippieCom.Tests
                 Assert.Contains("CLIPPIE_AUTO_START=true", Lines("main-room"));
                 Assert.Equal(2, Directory.GetFiles(Instances).Length);
 
-                // Removing keeps the recordings.
+                // Removing keeps the recordings, and the launchers of a server whose name holds
+                // the removed one.
+                manager.AddServer("Second Floor");
                 Manager.Wav(Manager.Saved("second", "clips/keep.wav"), 1);
-                manager.Get<ListBox>("servers").SelectedIndex = 1;
+                manager.Get<ListBox>("servers").SelectedIndex = 2;
                 manager.Dialogs.Answer("Remove server", "Yes");
                 manager.Button("Remove");
                 Assert.False(File.Exists(Path.Combine(Instances, "second.env")));
                 Assert.Empty(Directory.GetFiles(Manager.Root, "_* Clippie Second.cmd"));
+                Assert.Equal(2, Directory.GetFiles(Manager.Root, "_* Clippie Second Floor.cmd").Length);
                 Assert.True(File.Exists(Manager.Saved("second", "clips/keep.wav")));
-                Assert.Contains("PLAYBACK_INSTANCE_PATHS=main-room=./data/main-room/saved", Lines("main-room"));
-                Assert.Single(manager.Get<ListBox>("servers").Items);
+                Assert.Equal(new[] { "main-room=./data/main-room/saved", "second-floor=./data/second-floor/saved" }, Lines("main-room").Single(line => line.StartsWith("PLAYBACK_INSTANCE_PATHS=")).Substring(24).Split(';').OrderBy(path => path));
+                Assert.Equal(2, manager.Get<ListBox>("servers").Items.Count);
             });
         }
 

@@ -155,6 +155,31 @@ namespace ClippieCom.Tests
             Assert.Equal(before, Protected(target));
             Assert.Equal("old manager", File.ReadAllText(Path.Combine(target, "ClippieCom Manager.exe")));
 
+            // A failure partway through replacing the application puts the moved files back.
+            string zip = Package();
+            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Update)) archive.CreateEntry("ClippieCom/data");
+            Assert.Equal(1, Update(zip, target));
+            Assert.Contains("Package attempted to replace protected content: data", File.ReadAllText(Path.Combine(target, "update-error.log")));
+            Assert.Equal("retired", File.ReadAllText(Path.Combine(target, "retired.dll")));
+            Assert.Equal("2.0.4", File.ReadAllText(Path.Combine(target, "COMMERCIAL_VERSION.txt")));
+            Assert.Equal("old manager", File.ReadAllText(Path.Combine(target, "ClippieCom Manager.exe")));
+            Assert.Equal(before, Protected(target));
+
+            // A data file that a running instance writes after the backup fails the update and
+            // keeps every line written.
+            string count = Path.Combine(target, "data", "alpha", "saved", "count.txt");
+            using (Process writer = Process.Start(new ProcessStartInfo("bash", "-c 'i=0; while :; do i=$((i+1)); echo $i >> count.txt; done'") { WorkingDirectory = Path.GetDirectoryName(count), UseShellExecute = false }))
+            {
+                while (!File.Exists(count)) System.Threading.Thread.Sleep(10);
+                Assert.Equal(1, Update(Package(), target));
+                writer.Kill();
+                writer.WaitForExit();
+            }
+            Assert.Contains("Protected file verification failed", File.ReadAllText(Path.Combine(target, "update-error.log")));
+            string[] lines = File.ReadAllLines(count);
+            Assert.Equal(Enumerable.Range(1, lines.Length).Select(number => number.ToString()), lines);
+            Assert.Equal("old manager", File.ReadAllText(Path.Combine(target, "ClippieCom Manager.exe")));
+
             string notInstalled = Folder();
             Assert.Equal(1, Update(Package(), notInstalled));
             Assert.Contains("is not a ClippieCom installation (missing ClippieCom Manager.exe)", File.ReadAllText(Path.Combine(notInstalled, "update-error.log")));
