@@ -168,13 +168,13 @@ namespace ClippieCom.Tests
             // A data file that a running instance writes after the backup fails the update and
             // keeps every line written.
             string count = Path.Combine(target, "data", "alpha", "saved", "count.txt");
-            using (Process writer = Process.Start(new ProcessStartInfo("bash", "-c 'i=0; while :; do i=$((i+1)); echo $i >> count.txt; done'") { WorkingDirectory = Path.GetDirectoryName(count), UseShellExecute = false }))
+            Process writer = Process.Start(new ProcessStartInfo("bash", "-c 'i=0; while :; do i=$((i+1)); echo $i >> count.txt; done'") { WorkingDirectory = Path.GetDirectoryName(count), UseShellExecute = false });
+            try
             {
                 while (!File.Exists(count)) System.Threading.Thread.Sleep(10);
                 Assert.Equal(1, Update(Package(), target));
-                writer.Kill();
-                writer.WaitForExit();
             }
+            finally { writer.Kill(); writer.WaitForExit(); writer.Dispose(); }
             Assert.Contains("Protected file verification failed", File.ReadAllText(Path.Combine(target, "update-error.log")));
             string[] lines = File.ReadAllLines(count);
             Assert.Equal(Enumerable.Range(1, lines.Length).Select(number => number.ToString()), lines);
