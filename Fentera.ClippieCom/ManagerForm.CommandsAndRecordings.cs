@@ -379,8 +379,8 @@ namespace Fentera.ClippieCom {
         // A push needs the local view (index 0) and a pull needs the cloud view (index 1).
         if((push && localNow!=false) || (!push && !localNow)) { MessageBox.Show(this,push?"Choose a local recording to push.":"Choose a cloud recording to pull.","Wrong location"); return; }
         string destinationRoot=LibraryRoot(item.Slug,push);
-        string conversationFolder=new DirectoryInfo(Path.GetDirectoryName(item.Path)).Name;
-        string directory=Path.Combine(destinationRoot,conversationFolder);
+        string bucket=new DirectoryInfo(Path.GetDirectoryName(item.Path)).Name;
+        string directory=Path.Combine(destinationRoot,bucket);
         Directory.CreateDirectory(directory);
         string destination=Path.Combine(directory,Path.GetFileName(item.Path));
         if(File.Exists(destination)) {
@@ -416,8 +416,8 @@ namespace Fentera.ClippieCom {
             string localSaved=LibraryRoot(slug,false);
             string cloudSaved=Path.Combine(cloudRoot,"data",slug,"saved");
             foreach(string source in AudioFiles(localSaved)) {
-                string conversationFolder=new DirectoryInfo(Path.GetDirectoryName(source)).Name;
-                string directory=Path.Combine(cloudSaved,conversationFolder);
+                string bucket=new DirectoryInfo(Path.GetDirectoryName(source)).Name;
+                string directory=Path.Combine(cloudSaved,bucket);
                 Directory.CreateDirectory(directory);
                 // Any identical file anywhere under the cloud folder for this slug counts as
                 // already present, whatever its folder or name. Every check hashes against the
@@ -443,8 +443,8 @@ namespace Fentera.ClippieCom {
             foreach(string file in Directory.GetFiles(instancesDirectory,"*.env")) {
                 string slug=Path.GetFileNameWithoutExtension(file), localSaved=LibraryRoot(slug,false), source=push?localSaved:LibraryRoot(slug,true), destinationRoot=push?LibraryRoot(slug,true):localSaved;
                 foreach(string audio in AudioFiles(source)) {
-                    string conversationFolder=new DirectoryInfo(Path.GetDirectoryName(audio)).Name;
-                    string directory=Path.Combine(destinationRoot,conversationFolder);
+                    string bucket=new DirectoryInfo(Path.GetDirectoryName(audio)).Name;
+                    string directory=Path.Combine(destinationRoot,bucket);
                     Directory.CreateDirectory(directory);
                     if(FindIdenticalAudio(destinationRoot,audio)!=null) { already++; continue; }
                     string destination=UniqueDestination(directory,Path.GetFileName(audio)); if(!string.Equals(destination,Path.Combine(directory,Path.GetFileName(audio)),StringComparison.OrdinalIgnoreCase)) conflicts++;
@@ -462,8 +462,8 @@ namespace Fentera.ClippieCom {
             string source=push?LibraryRoot(slug,false):LibraryRoot(slug,true), destinationRoot=push?LibraryRoot(slug,true):LibraryRoot(slug,false);
             int copied=0, already=0, conflicts=0;
             foreach(string audio in AudioFiles(source)) {
-                string conversationFolder=new DirectoryInfo(Path.GetDirectoryName(audio)).Name;
-                string directory=Path.Combine(destinationRoot,conversationFolder);
+                string bucket=new DirectoryInfo(Path.GetDirectoryName(audio)).Name;
+                string directory=Path.Combine(destinationRoot,bucket);
                 Directory.CreateDirectory(directory);
                 if(FindIdenticalAudio(destinationRoot,audio)!=null) { already++; continue; }
                 // Here a copy under a numbered name is counted as a conflict and not as copied.

@@ -394,21 +394,21 @@ namespace Fentera.ClippieCom
                         foreach (string file in Directory.GetFiles(instancesDirectory, "*.env"))
                         {
                             string sourceSlug = Path.GetFileNameWithoutExtension(file);
-                            string local = LibraryRoot(sourceSlug, !push); string cloud = LibraryRoot(sourceSlug, push);
-                            Directory.CreateDirectory(Path.Combine(cloud, "clips"));
-                            Directory.CreateDirectory(Path.Combine(cloud, "recordings"));
-                            foreach (string source in AudioFiles(local))
+                            string sourceRoot = LibraryRoot(sourceSlug, !push); string destinationRoot = LibraryRoot(sourceSlug, push);
+                            Directory.CreateDirectory(Path.Combine(destinationRoot, "clips"));
+                            Directory.CreateDirectory(Path.Combine(destinationRoot, "recordings"));
+                            foreach (string source in AudioFiles(sourceRoot))
                             {
                                 // The source file's parent folder name, such as clips or
                                 // recordings, is reused so files land in the matching folder on
                                 // the other side.
-                                string pageName = new DirectoryInfo(Path.GetDirectoryName(source)).Name;
-                                string destinationFolder = Path.Combine(cloud, pageName);
+                                string bucket = new DirectoryInfo(Path.GetDirectoryName(source)).Name;
+                                string destinationFolder = Path.Combine(destinationRoot, bucket);
                                 Directory.CreateDirectory(destinationFolder);
                                 string destination = Path.Combine(destinationFolder, Path.GetFileName(source));
                                 // Identical content found anywhere under the destination root
                                 // counts as already present, whatever its name.
-                                string sameDestination = FindIdenticalAudio(cloud, source);
+                                string sameDestination = FindIdenticalAudio(destinationRoot, source);
                                 if (sameDestination != null)
                                 {
                                     // The same recording may already exist on the
@@ -437,8 +437,8 @@ namespace Fentera.ClippieCom
                             // ordering follows the source.
                             foreach (string metadata in new[] { ".clippie-sort", ".clippie-slots.txt" })
                             {
-                                string file2 = Path.Combine(local, metadata);
-                                if (File.Exists(file2)) File.Copy(file2, Path.Combine(cloud, metadata), true);
+                                string metadataFile = Path.Combine(sourceRoot, metadata);
+                                if (File.Exists(metadataFile)) File.Copy(metadataFile, Path.Combine(destinationRoot, metadata), true);
                             }
                         }
                         // Counts are reported on the UI thread because the library refresh and
@@ -456,18 +456,18 @@ namespace Fentera.ClippieCom
                 int added = 0; int already = 0; int renamed = 0;
                 try
                 {
-                    string local = LibraryRoot(slug, !push); string cloud = LibraryRoot(slug, push);
-                    Directory.CreateDirectory(Path.Combine(cloud, "clips"));
-                    Directory.CreateDirectory(Path.Combine(cloud, "recordings"));
+                    string sourceRoot = LibraryRoot(slug, !push); string destinationRoot = LibraryRoot(slug, push);
+                    Directory.CreateDirectory(Path.Combine(destinationRoot, "clips"));
+                    Directory.CreateDirectory(Path.Combine(destinationRoot, "recordings"));
                     // Only the single-library path also creates the bookmarks folder.
-                    Directory.CreateDirectory(Path.Combine(cloud, "bookmarks"));
-                    foreach (string source in AudioFiles(local))
+                    Directory.CreateDirectory(Path.Combine(destinationRoot, "bookmarks"));
+                    foreach (string source in AudioFiles(sourceRoot))
                     {
-                        string pageName = new DirectoryInfo(Path.GetDirectoryName(source)).Name;
-                        string destinationFolder = Path.Combine(cloud, pageName);
+                        string bucket = new DirectoryInfo(Path.GetDirectoryName(source)).Name;
+                        string destinationFolder = Path.Combine(destinationRoot, bucket);
                         Directory.CreateDirectory(destinationFolder);
                         string destination = Path.Combine(destinationFolder, Path.GetFileName(source));
-                        string sameDestination = FindIdenticalAudio(cloud, source);
+                        string sameDestination = FindIdenticalAudio(destinationRoot, source);
                         if (sameDestination != null)
                         {
                             if (! string.Equals(Path.GetFileName(sameDestination), Path.GetFileName(source), StringComparison.OrdinalIgnoreCase)
@@ -485,8 +485,8 @@ namespace Fentera.ClippieCom
                     }
                     foreach (string metadata in new[] { ".clippie-sort", ".clippie-slots.txt" })
                     {
-                        string file = Path.Combine(local, metadata);
-                        if (File.Exists(file)) File.Copy(file, Path.Combine(cloud, metadata), true);
+                        string metadataFile = Path.Combine(sourceRoot, metadata);
+                        if (File.Exists(metadataFile)) File.Copy(metadataFile, Path.Combine(destinationRoot, metadata), true);
                     }
                     BeginInvoke(new Action(delegate { RefreshLibrary(); AnnounceManager((push ? "Push " : "Pull ") + slug + " complete: " + added + " added, " + already + " already present, " + renamed + " renamed."); }));
                 }

@@ -317,7 +317,7 @@ namespace Fentera.ClippieCom
         {
             try
             {
-                using (var owner = Mutex.OpenExisting("Local\\ClippieTeamTalkSdkBot-" + slug.ToLowerInvariant()))
+                using (var mutex = Mutex.OpenExisting("Local\\ClippieTeamTalkSdkBot-" + slug.ToLowerInvariant()))
                 {
                     // Opening the mutex only confirms that it exists; the handle is disposed
                     // straight away and never waited on.

@@ -364,26 +364,26 @@ namespace Fentera.ClippieCom
             // page.
             libraryPageIndex = Math.Max(0, Math.Min(libraryPageIndex, 9));
             libraryFiles.Items.Clear();
-            for (int file = 0; file < files.Count; file++)
+            for (int slot = 0; slot < files.Count; slot++)
             {
                 // Empty slots are skipped, but each row keeps its list index as its slot number,
                 // so visible numbers can have gaps.
-                if (files[file] == null)
+                if (files[slot] == null)
                     continue;
-                var info = new FileInfo(files[file]);
-                var item = new ListViewItem(file.ToString());
+                var info = new FileInfo(files[slot]);
+                var item = new ListViewItem(slot.ToString());
                 item.SubItems.Add(info.Name);
                 item.SubItems.Add(info.Directory.Name);
                 item.SubItems.Add(AudioDurationText(info));
                 item.SubItems.Add(info.LastWriteTime.ToString("g"));
                 item.SubItems.Add((info.Length / 1024.0 / 1024.0).ToString("0.00") + " MB");
-                item.Tag = new RecordingItem(slug, savedRoot, info.FullName, file);
+                item.Tag = new RecordingItem(slug, savedRoot, info.FullName, slot);
                 libraryFiles.Items.Add(item);
             }
             libraryFiles.AccessibleDescription = files.Count(path => path != null) + " saved audio files, all shown. Keyboard slot page " + (libraryPageIndex + 1) + " controls slots " + (libraryPageIndex * 10) + " through " + (libraryPageIndex * 10 + 9) + ".";
         }
 
-string AudioDurationText(FileInfo info)
+        string AudioDurationText(FileInfo info)
         {
             // Files marked offline are not opened, so reading their headers does not trigger a
             // cloud download.
@@ -442,8 +442,8 @@ string AudioDurationText(FileInfo info)
 
         static double Mp3Seconds(string path)
         {
-            int[] v1l3 = { 0, 32, 40, 48, 56, 64, 80, 96, 112, 128, 160, 192, 224, 256, 320, 0 };
-            int[] v2l3 = { 0, 8, 16, 24, 32, 40, 48, 56, 64, 80, 96, 112, 128, 144, 160, 0 };
+            int[] mpeg1Kbps = { 0, 32, 40, 48, 56, 64, 80, 96, 112, 128, 160, 192, 224, 256, 320, 0 };
+            int[] mpeg2Kbps = { 0, 8, 16, 24, 32, 40, 48, 56, 64, 80, 96, 112, 128, 144, 160, 0 };
             int[] rates = { 44100, 48000, 32000, 0 };
             double seconds = 0;
             using (var stream = File.OpenRead(path))
@@ -459,11 +459,11 @@ string AudioDurationText(FileInfo info)
                 while (stream.Position + 4 <= stream.Length)
                 {
                     long start = stream.Position;
-                    byte[] h = reader.ReadBytes(4);
+                    byte[] headerBytes = reader.ReadBytes(4);
                     // The four header bytes are packed big-endian into an int, so the frame-sync
                     // mask below has to be compared through unchecked casts, because the top bit
                     // makes the value negative.
-                    int header = (h[0] << 24) | (h[1] << 16) | (h[2] << 8) | h[3];
+                    int header = (headerBytes[0] << 24) | (headerBytes[1] << 16) | (headerBytes[2] << 8) | headerBytes[3];
                     int version = (header >> 19) & 3;
                     int layer = (header >> 17) & 3;
                     int bitrateIndex = (header >> 12) & 15;
@@ -478,7 +478,7 @@ string AudioDurationText(FileInfo info)
                     int rate = rates[rateIndex];
                     if (version == 2) rate /= 2;
                     else if (version == 0) rate /= 4;
-                    int kbps = version == 3 ? v1l3[bitrateIndex] : v2l3[bitrateIndex];
+                    int kbps = version == 3 ? mpeg1Kbps[bitrateIndex] : mpeg2Kbps[bitrateIndex];
                     int samples = version == 3 ? 1152 : 576;
                     // Frame length in bytes is 144000 × kbps / rate + padding for version 3, and
                     // half that factor otherwise. For example, 128 kbps at 44100 Hz gives 144000 ×
