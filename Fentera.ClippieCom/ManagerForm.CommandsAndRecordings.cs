@@ -377,7 +377,7 @@ namespace Fentera.ClippieCom {
         RecordingItem item=SelectedRecording(); if(item==null) return;
         bool localNow=libraryLocation.SelectedIndex==1;
         // A push needs the local view (index 0) and a pull needs the cloud view (index 1).
-        if((push && localNow!=false) || (!push && !localNow)) { MessageBox.Show(this,push?"Choose a local recording to push.":"Choose a cloud recording to pull.","Wrong location"); return; }
+        if((push && localNow) || (!push && !localNow)) { MessageBox.Show(this,push?"Choose a local recording to push.":"Choose a cloud recording to pull.","Wrong location"); return; }
         string destinationRoot=LibraryRoot(item.Slug,push);
         string bucket=new DirectoryInfo(Path.GetDirectoryName(item.Path)).Name;
         string directory=Path.Combine(destinationRoot,bucket);

@@ -362,7 +362,7 @@ namespace Fentera.ClippieCom
                 {
                     using (WebClient client = new WebClient())
                     {
-                        client.Headers.Add("User-Agent", "ClippieCom-Manager/2.0.4");
+                        client.Headers.Add("User-Agent", "ClippieCom-Manager/" + CurrentVersion);
                         manifest = ParseKeyValues(client.DownloadString(UpdateManifestUrl));
                     }
                 }

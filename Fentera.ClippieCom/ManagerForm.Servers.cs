@@ -350,8 +350,7 @@ namespace Fentera.ClippieCom
                 .OrderBy(path => path, StringComparer.OrdinalIgnoreCase))
             {
                 var values = ReadEnvironment(file);
-                var wantsAutoStart = Boolean(values, "CLIPPIE_AUTO_START");
-                if (!wantsAutoStart)
+                if (!Boolean(values, "CLIPPIE_AUTO_START"))
                 {
                     continue;
                 }

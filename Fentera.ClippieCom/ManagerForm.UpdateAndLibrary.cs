@@ -49,7 +49,7 @@ namespace Fentera.ClippieCom
                     using (var downloaded = new ManualResetEvent(false))
                     {
                         Exception downloadError = null;
-                        client.Headers.Add("User-Agent", "ClippieCom-Manager/2.0.4");
+                        client.Headers.Add("User-Agent", "ClippieCom-Manager/" + CurrentVersion);
                         client.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs e)
                         {
                             // Maps download percent onto 10–60 of the overall bar. For example, 0%
@@ -87,12 +87,12 @@ namespace Fentera.ClippieCom
                     progress.SetProgress(75, "Verified. Starting protected installation...");
                     // Extraction and launch run on the UI thread because they update controls and
                     // end with Application.Exit.
-                    this.BeginInvoke(new Action(delegate
+                    BeginInvoke(new Action(delegate
                     {
                         string updater = Path.Combine(Path.GetTempPath(), "ClippieComUpdater-" + Guid.NewGuid().ToString("N") + ".exe");
                         try
                         {
-                            using (var archive = System.IO.Compression.ZipFile.OpenRead(zipPath))
+                            using (var archive = ZipFile.OpenRead(zipPath))
                             {
                                 var updaterEntry = archive.GetEntry("ClippieCom/ClippieComUpdater.exe");
                                 if (updaterEntry == null)
@@ -147,7 +147,7 @@ namespace Fentera.ClippieCom
                 catch (Exception ex)
                 {
                     try { if (File.Exists(zipPath)) File.Delete(zipPath); } catch { }
-                    this.BeginInvoke(new Action(delegate
+                    BeginInvoke(new Action(delegate
                     {
                         updateButton.Enabled = true;
                         progress.Fail("Update failed: " + ex.Message);
@@ -242,8 +242,7 @@ namespace Fentera.ClippieCom
             InstanceItem selected = servers.SelectedItem as InstanceItem;
             if (selected == null)
                 return;
-            DialogResult sure = MessageBox.Show(this, "Remove this server configuration and its launchers? Saved recordings will be kept.", "Remove server", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
-            if (sure != DialogResult.Yes)
+            if (MessageBox.Show(this, "Remove this server configuration and its launchers? Saved recordings will be kept.", "Remove server", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
                 return;
             // This stops the server that is selected in the server list, before its env file and
             // launchers are deleted. Only the .env file and the cmd launchers are removed, and

@@ -140,13 +140,13 @@ namespace Fentera.ClippieCom
             Directory.CreateDirectory(instancesDirectory);
             for (int index = 0; index < 10; index++)
             {
-                // (Keys)(112 + index) runs from F1 (112) up to F10 (121). Slot 0 is Ctrl+F1 and
+                // Keys.F1 + index runs from F1 up to F10. Slot 0 is Ctrl+F1 and
                 // slot 9 is Ctrl+F10. Move adds Shift, and Delete adds Alt+Shift.
-                actionShortcuts["PlaySlot" + index] = Keys.Control | (Keys)(112 + index);
-                actionShortcuts["MoveSlot" + index] = Keys.Control | Keys.Shift | (Keys)(112 + index);
-                actionShortcuts["DeleteSlot" + index] = Keys.Control | Keys.Alt | Keys.Shift | (Keys)(112 + index);
+                actionShortcuts["PlaySlot" + index] = Keys.Control | Keys.F1 + index;
+                actionShortcuts["MoveSlot" + index] = Keys.Control | Keys.Shift | Keys.F1 + index;
+                actionShortcuts["DeleteSlot" + index] = Keys.Control | Keys.Alt | Keys.Shift | Keys.F1 + index;
             }
-            Text = "ClippieCom Manager 2.0.4";
+            Text = "ClippieCom Manager " + CurrentVersion;
             AccessibleName = "ClippieCom Manager";
             StartPosition = FormStartPosition.CenterScreen;
             MinimumSize = new Size(820, 620);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Fentera.ClippieCom
@@ -15,7 +16,7 @@ namespace Fentera.ClippieCom
         {
             string fullPath = Path.GetFullPath(path);
             string[] parts = fullPath.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
-            return System.Linq.Enumerable.Any(parts, part =>
+            return parts.Any(part =>
                 part.Equals("Dropbox", StringComparison.OrdinalIgnoreCase)
                 || part.Equals("iCloudDrive", StringComparison.OrdinalIgnoreCase)
                 || part.StartsWith("OneDrive", StringComparison.OrdinalIgnoreCase)
