@@ -386,13 +386,12 @@ namespace Fentera.ClippieCom
         }
 
         /// <summary>
-        /// Announces a background operation as it starts. The worker announces its own failure;
-        /// what stays unchanged if it fails is kept with the announcement.
+        /// Announces a background operation as it starts. The worker announces its own outcome,
+        /// failure included, so the note of what stays unchanged on failure is not shown.
         /// </summary>
         private void StartOperation(string message, string unchangedOnFailure)
         {
             AnnounceManager(message);
-            announcementStatus.Tag = unchangedOnFailure;
         }
     }
 }
